@@ -133,18 +133,18 @@ namespace ScheduleDeleteFile
         }
        
         /// <summary>
-        /// The last two underscore-separated pieces of the full path are removed before comparing.
-        /// For example, "C:/b/db_a_1.mbk" and "C:/b/db_b_2.mbk" both become "C:/b/db_". A path with
-        /// no underscore never matches.
+        /// The last two underscore-separated pieces of the file name are removed from the full path
+        /// before comparing. For example, "C:/b/db_a_1.mbk" and "C:/b/db_b_2.mbk" both become
+        /// "C:/b/db_". A name with fewer than two underscores never matches.
         /// </summary>
         public static bool CompareFileNameMisa(FileInfo file1, FileInfo file2)
         {
-            var f1 = file1.FullName.Split(new char[] { '_' });
-            var f2 = file2.FullName.Split(new char[] { '_' });
+            var f1 = file1.Name.Split(new char[] { '_' });
+            var f2 = file2.Name.Split(new char[] { '_' });
             int f1Length = f1.Length;
             int f2Length = f2.Length;
 
-            if (f1Length < 2 || f2Length < 2)
+            if (f1Length < 3 || f2Length < 3)
             {
                 return false;
             }

@@ -124,6 +124,7 @@ namespace ScheduleDeleteFile.Tests
             Assert.True(Service1.CompareFileNameMisa(file("db_a_1.mbk"), file("db_b_2.mbk")));
             Assert.False(Service1.CompareFileNameMisa(file("db_a_1.mbk"), file("log_a_1.mbk")));
             Assert.False(Service1.CompareFileNameMisa(file("db1.mbk"), file("db1.mbk")));
+            Assert.False(Service1.CompareFileNameMisa(file("my_dir/db_1.mbk"), file("my_dir/log_2.mbk")));
         }
     }
 }
