@@ -68,6 +68,10 @@ namespace ScheduleDeleteFile
                         foreach (var p in patchFolders)
                         {
                             var directoryInfo = new DirectoryInfo(p);
+                            if (!directoryInfo.Exists)
+                            {
+                                continue;
+                            }
                             foreach (var extention in extentions)
                             {
                                 // The extension check is case-sensitive and includes the dot, as
@@ -107,7 +111,13 @@ namespace ScheduleDeleteFile
                                             var ff = z.OrderByDescending(m => m.CreationTime).ToList();
                                             for (int i = fileCount; i < ff.Count; i++)
                                             {
-                                                File.Delete(ff[i].FullName);
+                                                try
+                                                {
+                                                    File.Delete(ff[i].FullName);
+                                                }
+                                                catch (Exception)
+                                                {
+                                                }
                                             }
                                         }
                                     }

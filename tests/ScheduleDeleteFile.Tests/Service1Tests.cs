@@ -75,7 +75,7 @@ namespace ScheduleDeleteFile.Tests
             var second = NewFolder();
             Directory.CreateDirectory(Path.Combine(work, "C:", "ScriptService"));
             File.WriteAllText(Path.Combine(work, "C:", "ScriptService", "script.config"),
-                "CountFile = 2\nRootFolders = " + first + ", " + second + "\nextentions = .mbk, .bak");
+                "CountFile = 2\nRootFolders = " + first + ", " + Path.Combine(work, "missing") + ", " + second + "\nextentions = .mbk, .bak");
             for (int i = 1; i <= 3; i++)
             {
                 MakeFile(first, "db_a_" + i + ".mbk", i);       // newest by time is the lowest name
@@ -86,13 +86,22 @@ namespace ScheduleDeleteFile.Tests
             MakeFile(first, "db_a_9.MBK", 30);
             MakeFile(first, "db_a_8.txt", 30);
             Directory.SetCurrentDirectory(work);
+            Func<string, Process> chattr = flag => Process.Start(new ProcessStartInfo("chattr", flag + " " + Path.Combine(first, "log_b_1.mbk"))
+                { UseShellExecute = false });
+            chattr("+i").WaitForExit();   // the first file to delete can't be, as a locked file on Windows
+            try
+            {
+                new StartedService().Start();
 
-            new StartedService().Start();
-
-            WaitFor(() => Directory.GetFiles(first).Length == 9 && Directory.GetFiles(second).Length == 2);
-            Assert.Equal(new[] { "db_a_1.mbk", "db_a_2.mbk", "db_a_8.txt", "db_a_9.MBK", "log_b_2.mbk", "log_b_3.mbk",
-                "plain1.mbk", "plain2.mbk", "plain3.mbk" }, Names(first));
-            Assert.Equal(new[] { "db_c_2.bak", "db_c_3.bak" }, Names(second));
+                WaitFor(() => Directory.GetFiles(first).Length == 10 && Directory.GetFiles(second).Length == 2);
+                Assert.Equal(new[] { "db_a_1.mbk", "db_a_2.mbk", "db_a_8.txt", "db_a_9.MBK", "log_b_1.mbk", "log_b_2.mbk", "log_b_3.mbk",
+                    "plain1.mbk", "plain2.mbk", "plain3.mbk" }, Names(first));
+                Assert.Equal(new[] { "db_c_2.bak", "db_c_3.bak" }, Names(second));
+            }
+            finally
+            {
+                chattr("-i").WaitForExit();
+            }
         }
 
         [Fact]
