@@ -29,7 +29,7 @@ namespace ScheduleDeleteFile
                     try
                     {
                         int fileCount = 5;
-                        List<string> patchFolders = new List<string>();
+                        List<string> rootFolders = new List<string>();
                         List<string> extentions = new List<string>();
 
                         if (!Directory.Exists("C:/ScriptService"))
@@ -45,10 +45,10 @@ namespace ScheduleDeleteFile
                             // missing line or a bad number throws, which skips the whole pass
                             // until the next minute.
                             fileCount = int.Parse(lines[0].Split(new char[] { '=' })[1].Trim());
-                            var patch = lines[1].Split(new char[] { '=' })[1].Split(new char[] { ',' });
-                            foreach (var p in patch)
+                            var roots = lines[1].Split(new char[] { '=' })[1].Split(new char[] { ',' });
+                            foreach (var p in roots)
                             {
-                                patchFolders.Add(p.Trim());
+                                rootFolders.Add(p.Trim());
                             }
                             var ext = lines[2].Split(new char[] { '=' })[1].Split(new char[] { ',' });
                             foreach (var ex in ext)
@@ -61,11 +61,11 @@ namespace ScheduleDeleteFile
                             // These defaults use the same layout the parser above expects.
                             var newFile = "CountFile = 5\nRootFolders = C:/ScriptService\nextentions = .mbk";
                             File.WriteAllText("C:/ScriptService/script.config", newFile);
-                            patchFolders.Add("C:/ScriptService");
+                            rootFolders.Add("C:/ScriptService");
                             extentions.Add(".mbk");
                         }
 
-                        foreach (var p in patchFolders)
+                        foreach (var p in rootFolders)
                         {
                             var directoryInfo = new DirectoryInfo(p);
                             if (!directoryInfo.Exists)
