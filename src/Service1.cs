@@ -84,7 +84,7 @@ namespace ScheduleDeleteFile
 
 
                                     List<List<FileInfo>> filesDistinct = new List<List<FileInfo>>();
-                                    var c = allFiles[0];
+                                    var previous = allFiles[0];
                                     filesDistinct.Add(new List<FileInfo>());
                                     filesDistinct[0].Add(allFiles[0]);
 
@@ -92,28 +92,28 @@ namespace ScheduleDeleteFile
                                     {
                                         // Each file is compared only with the one before it, so
                                         // grouping relies on the name sort above.
-                                        if (!CompareFileNameMisa(c, allFiles[i]))
+                                        if (!CompareFileNameMisa(previous, allFiles[i]))
                                         {
 
                                             filesDistinct.Add(new List<FileInfo>());
                                         }
 
                                         filesDistinct[filesDistinct.Count - 1].Add(allFiles[i]);
-                                        c = allFiles[i];
+                                        previous = allFiles[i];
                                     }
 
-                                    foreach (var z in filesDistinct)
+                                    foreach (var series in filesDistinct)
                                     {
-                                        if (z.Count > fileCount)
+                                        if (series.Count > fileCount)
                                         {
                                             // The newest files by creation time are kept, not the
                                             // newest by name.
-                                            var ff = z.OrderByDescending(m => m.CreationTime).ToList();
-                                            for (int i = fileCount; i < ff.Count; i++)
+                                            var newestFirst = series.OrderByDescending(m => m.CreationTime).ToList();
+                                            for (int i = fileCount; i < newestFirst.Count; i++)
                                             {
                                                 try
                                                 {
-                                                    File.Delete(ff[i].FullName);
+                                                    File.Delete(newestFirst[i].FullName);
                                                 }
                                                 catch (Exception)
                                                 {
